@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using Glyph = OtcLauncher.FlashTheme.Glyph;
 
 namespace OtcLauncher
 {
@@ -373,6 +374,8 @@ namespace OtcLauncher
                     Width - end - FlashTheme.Px(8f, sf), Color.FromArgb(34, 48, 52));
         }
     }
+
+    enum ButtonLook { Primary, Outline, Ghost }
 
     class FlashButton : Button
     {

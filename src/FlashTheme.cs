@@ -331,7 +331,8 @@ internal static class FlashTheme {
         Refresh,
         Dot,
         Warning,
-        Cancel
+        Cancel,
+        Minus
     }
     /// <summary>
     /// The glyph fills the largest centred square in box. The stroke grows with that square. For
@@ -454,6 +455,9 @@ internal static class FlashTheme {
                 g.DrawEllipse(pen, x + s * 0.14f, y + s * 0.14f, s * 0.72f, s * 0.72f);
                 g.DrawLine(pen, x + s * 0.34f, y + s * 0.34f, x + s * 0.66f, y + s * 0.66f);
                 g.DrawLine(pen, x + s * 0.66f, y + s * 0.34f, x + s * 0.34f, y + s * 0.66f);
+                break;
+            case Glyph.Minus:
+                g.DrawLine(pen, x + s * 0.26f, y + s * 0.5f, x + s * 0.74f, y + s * 0.5f);
                 break;
         }
     }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Glyph = OtcLauncher.FlashTheme.Glyph;
 
 namespace OtcLauncher
 {

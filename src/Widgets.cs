@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Windows.Forms;
+using Glyph = OtcLauncher.FlashTheme.Glyph;
 
 namespace OtcLauncher
 {
