@@ -157,7 +157,7 @@ namespace OtcLauncher
         {
             base.OnPaint(e);
             TextRenderer.DrawText(e.Graphics, Text, Font,
-                new Rectangle(0, -Offset, ClientSize.Width, Math.Max(ClientSize.Height, ContentHeight)), ForeColor, Flags);
+                new Rectangle(0, -Offset, ClientSize.Width, Offset + ClientSize.Height), ForeColor, Flags);
         }
     }
 
