@@ -107,13 +107,12 @@ namespace OtcLauncher.Tests
                 Assert.Equal("The server reported an error: Closed for maintenance", r.Message);
 
                 site.Put("settings.json", "{}");
-                File.WriteAllText(Path.Combine(site.ServerDir, "files", "data", "items.txt"), "1 sword\n2 shield\n3 potion\n");
                 // The file changes on the server after the manifest was read, so its checksum
                 // never matches.
                 r = site.Update(u => u.OnLog = s =>
                 {
                     if (s.StartsWith("Manifest:"))
-                        File.WriteAllText(Path.Combine(site.ServerDir, "files", "data", "items.txt"), "1 sword\n2 shield\n3 poison\n");
+                        site.Put("files/data/items.txt", "1 sword\n2 shield\n3 poison\n");
                 });
                 Assert.False(r.Ok);
                 Assert.StartsWith("Could not download the file: data/items.txt\nWrong checksum", r.Message);
