@@ -662,7 +662,7 @@ namespace OtcLauncher
                     Enabled && _hover ? Color.FromArgb(120, 142, 140) : FlashTheme.BorderColor, 1f);
                 // When the box is disabled, a set state is still shown as a faint mark over the
                 // empty box.
-                if (on) FlashTheme.Icon(g, Glyph.Check,
+                if (on) FlashTheme.Icon(g, CheckState == CheckState.Indeterminate ? Glyph.Minus : Glyph.Check,
                     Rectangle.Inflate(boxRect, -FlashTheme.Px(3f, sf), -FlashTheme.Px(3f, sf)),
                     FlashTheme.FaintColor, sf);
             }

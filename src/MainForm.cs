@@ -1273,14 +1273,14 @@ namespace OtcLauncher
                 sb.AppendLine(":wait");
                 // ping -n 2 to the loopback address waits about one second between tries.
                 sb.AppendLine("ping -n 2 127.0.0.1 >nul");
-                sb.AppendLine("move /y \"" + neu + "\" \"" + me + "\" >nul 2>&1");
+                sb.AppendLine("move /y %1 %2 >nul 2>&1");
                 // The move fails while this exe is still locked, so the script loops back to
                 // :wait.
                 sb.AppendLine("if errorlevel 1 goto wait");
-                sb.AppendLine("start \"\" \"" + me + "\"");
+                sb.AppendLine("start \"\" %2");
                 sb.AppendLine("del \"%~f0\"");
                 File.WriteAllText(script, sb.ToString(), Encoding.Default);
-                Process.Start(new ProcessStartInfo(script) { WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(script, "\"" + neu + "\" \"" + me + "\"") { WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true, UseShellExecute = true });
                 // Closing releases the exe file so the script's move can succeed.
                 Close();
             }
