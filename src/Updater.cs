@@ -562,12 +562,10 @@ namespace OtcLauncher
                 ThrowIfCancelled();
                 try
                 {
-                    string url2 = url, tmp2 = tmp;
-                    long expect = e.TransferSize;
                     Http.ProgressCb cb = delegate(long got, long total, double speed)
                     { ThrowIfCancelled(); progress(got, total > 0 ? total : e.TransferSize, speed); };
 
-                    Http.Download(url2, tmp2, expect, cb);
+                    Http.Download(url, tmp, e.TransferSize, cb);
 
                     string got;
                     string file;
