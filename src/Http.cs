@@ -90,7 +90,7 @@ namespace OtcLauncher
                     byte[] buf = new byte[64 * 1024];
                     long got = offset;
                     System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-                    long fileStart = 0, fileMs = 0;
+                    long lastBytes = 0, lastMs = 0;
                     double speed = 0;
                     int n;
                     while ((n = src.Read(buf, 0, buf.Length)) > 0)
@@ -98,13 +98,13 @@ namespace OtcLauncher
                         dst.Write(buf, 0, n);
                         got += n;
                         long ms = sw.ElapsedMilliseconds;
-                        if (ms - fileMs >= 200)
+                        if (ms - lastMs >= 200)
                         {
                             // Speed covers only the bytes since the previous report: 2 MiB over
                             // 250 ms gives about 8 MiB/s. Bytes resumed from disk never count.
-                            speed = (got - offset - fileStart) * 1000.0 / Math.Max(1, ms - fileMs);
-                            fileStart = got - offset;
-                            fileMs = ms;
+                            speed = (got - offset - lastBytes) * 1000.0 / Math.Max(1, ms - lastMs);
+                            lastBytes = got - offset;
+                            lastMs = ms;
                             progress(got, total, speed);
                         }
                     }
