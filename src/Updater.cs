@@ -468,7 +468,7 @@ namespace OtcLauncher
 
                 // One snapshot under the lock, so the three bars agree with each other.
                 Entry current = null;
-                long current_got = 0;
+                long currentGot = 0;
                 long snapBytes;
                 int snapDone, snapFlying;
                 lock (sync)
@@ -481,7 +481,7 @@ namespace OtcLauncher
                         snapBytes += kv.Value;
                         // With several files in flight, the file bar follows the largest one.
                         if (current == null || kv.Key.TransferSize > current.TransferSize)
-                        { current = kv.Key; current_got = kv.Value; }   // the biggest of them all
+                        { current = kv.Key; currentGot = kv.Value; }   // the biggest of them all
                     }
                 }
 
@@ -498,8 +498,8 @@ namespace OtcLauncher
                 if (current != null)
                 {
                     long size = Math.Max(1, current.TransferSize);
-                    OnFileProgress(current_got / (double)size,
-                        current.Path + "   " + Fmt.Size(current_got) + " / " + Fmt.Size(current.TransferSize)
+                    OnFileProgress(currentGot / (double)size,
+                        current.Path + "   " + Fmt.Size(currentGot) + " / " + Fmt.Size(current.TransferSize)
                         + (snapFlying > 1 ? string.Format("   (+{0} more)", snapFlying - 1) : ""));
                 }
                 // Min keeps the bar at or below 1 when reported bytes run past the expected total.
