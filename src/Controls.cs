@@ -685,7 +685,7 @@ namespace OtcLauncher
 
     class Hero : Control
     {
-        public System.Drawing.Image Picture;
+        public Image Picture;
 
         public Hero()
         {

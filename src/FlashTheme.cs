@@ -15,21 +15,21 @@ internal static class FlashTheme {
     /// callers must not dispose an Image they get from Asset.
     /// </summary>
     private static readonly Dictionary<string, Image> Images = new Dictionary<string, Image>();
-    public static readonly System.Drawing.Color ShellColor = System.Drawing.Color.FromArgb(15, 22, 25);
-    public static readonly System.Drawing.Color SidebarColor = System.Drawing.Color.FromArgb(11, 17, 19);
-    public static readonly System.Drawing.Color TitleColor = System.Drawing.Color.FromArgb(10, 15, 17);
-    public static readonly System.Drawing.Color BackgroundColor = System.Drawing.Color.FromArgb(15, 22, 25);
-    public static readonly System.Drawing.Color CardColor = System.Drawing.Color.FromArgb(24, 34, 38);
-    public static readonly System.Drawing.Color CardHiColor = System.Drawing.Color.FromArgb(31, 44, 49);
-    public static readonly System.Drawing.Color PanelColor = System.Drawing.Color.FromArgb(20, 29, 32);
-    public static readonly System.Drawing.Color BorderColor = System.Drawing.Color.FromArgb(40, 56, 61);
-    public static readonly System.Drawing.Color TextColor = System.Drawing.Color.FromArgb(227, 232, 226);
-    public static readonly System.Drawing.Color MutedColor = System.Drawing.Color.FromArgb(133, 152, 152);
-    public static readonly System.Drawing.Color FaintColor = System.Drawing.Color.FromArgb(94, 112, 113);
-    public static readonly System.Drawing.Color GoldColor = System.Drawing.Color.FromArgb(235, 178, 69);
-    public static readonly System.Drawing.Color GoldDeepColor = System.Drawing.Color.FromArgb(190, 128, 32);
-    public static readonly System.Drawing.Color GreenColor = System.Drawing.Color.FromArgb(96, 198, 126);
-    public static readonly System.Drawing.Color RedColor = System.Drawing.Color.FromArgb(222, 108, 88);
+    public static readonly Color ShellColor = Color.FromArgb(15, 22, 25);
+    public static readonly Color SidebarColor = Color.FromArgb(11, 17, 19);
+    public static readonly Color TitleColor = Color.FromArgb(10, 15, 17);
+    public static readonly Color BackgroundColor = Color.FromArgb(15, 22, 25);
+    public static readonly Color CardColor = Color.FromArgb(24, 34, 38);
+    public static readonly Color CardHiColor = Color.FromArgb(31, 44, 49);
+    public static readonly Color PanelColor = Color.FromArgb(20, 29, 32);
+    public static readonly Color BorderColor = Color.FromArgb(40, 56, 61);
+    public static readonly Color TextColor = Color.FromArgb(227, 232, 226);
+    public static readonly Color MutedColor = Color.FromArgb(133, 152, 152);
+    public static readonly Color FaintColor = Color.FromArgb(94, 112, 113);
+    public static readonly Color GoldColor = Color.FromArgb(235, 178, 69);
+    public static readonly Color GoldDeepColor = Color.FromArgb(190, 128, 32);
+    public static readonly Color GreenColor = Color.FromArgb(96, 198, 126);
+    public static readonly Color RedColor = Color.FromArgb(222, 108, 88);
     /// <summary>
     /// Returns the embedded resource "OtcLauncher.Flash.&lt;name&gt;.png". The same instance goes
     /// to every caller. The lock keeps two threads from loading the same name or adding a duplicate
