@@ -272,7 +272,7 @@ namespace OtcLauncher
         private void BuildHead()
         {
             _head = new PageHead();
-            _head.Bounds = new Rectangle(S(SideW + 18), S(TitleH + 16), S(698), S(54));
+            _head.Bounds = new Rectangle(S(SideW + Pad), S(TitleH + 16), S(698), S(54));
             _head.TitleFont = _fTitle;
             _head.SubtitleFont = _fSmall;
             _head.PillFont = _fCaps;
@@ -297,7 +297,7 @@ namespace OtcLauncher
         {
             // Pages start below the title bar, the 16 px offset, the 54 px header and a 12 px gap
             // (120 unscaled). They end 8 px above the bottom band.
-            return new Rectangle(S(SideW + 18), S(TitleH + 16 + 54 + 12), S(698), ClientSize.Height - (S(TitleH + 16 + 54 + 12)) - S(BandH) - S(8));
+            return new Rectangle(S(SideW + Pad), S(TitleH + 16 + 54 + 12), S(698), ClientSize.Height - S(TitleH + 16 + 54 + 12) - S(BandH) - S(8));
         }
 
         /// <summary>
