@@ -225,7 +225,7 @@ namespace OtcLauncher
             // The left edge is kept at least 8 scaled pixels in when the text is wider than the
             // sidebar.
             FlashTheme.Spaced(g, t, _fBrand, Math.Max(S(8), (_side.Width - width) / 2),
-                new Rectangle(0, badge.Bottom + S(10), _side.Width, S(Pad)), FlashTheme.TextColor, spacing);
+                new Rectangle(0, badge.Bottom + S(10), _side.Width, S(18)), FlashTheme.TextColor, spacing);
             int width2 = FlashTheme.SpacedWidth(g, "GAME LAUNCHER", _fTiny, spacing);
             FlashTheme.Spaced(g, "GAME LAUNCHER", _fTiny, Math.Max(S(8), (_side.Width - width2) / 2),
                 new Rectangle(0, badge.Bottom + S(28), _side.Width, S(14)), FlashTheme.FaintColor, spacing);
@@ -330,7 +330,7 @@ namespace OtcLauncher
             _cardProgress.Controls.Add(_totalBar);
 
             _percent = new PercentView();
-            _percent.Bounds = new Rectangle(w - S(206), S(8), S(SideW), S(64));
+            _percent.Bounds = new Rectangle(w - S(206), S(8), S(186), S(64));
             _percent.Source = _totalBar;
             _percent.BigFont = _fBig;
             _percent.SignFont = _fSign;
